@@ -66,13 +66,14 @@ namespace Talrenia.EmailNote.Handlebars
                 {
                     // Use reflection for other objects
                     var type = model.GetType();
-                    // Only public properties are read; fields are skipped, and a property whose
-                    // getter throws makes the whole render throw.
+                    // Only public properties are read; fields and indexers are skipped, and a
+                    // property whose getter throws makes the whole render throw.
                     var properties = type.GetProperties();
 
                     foreach (var prop in properties)
                     {
-                        context[prop.Name] = prop.GetValue(model);
+                        if (prop.GetIndexParameters().Length == 0)
+                            context[prop.Name] = prop.GetValue(model);
                     }
                 }
             }

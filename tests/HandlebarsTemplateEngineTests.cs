@@ -24,6 +24,8 @@ namespace Talrenia.EmailNote.Handlebars.Tests
             var data = new Dictionary<string, object> { ["Name"] = "Bob", ["Extra"] = "!" };
             Assert.Equal("Hi Bob, 3!", await Render("Hi {{Name}}, {{Count}}{{Extra}}", new { Name = "Ann", Count = 3 }, data));
             Assert.Equal("Hi Ann", await Render("Hi {{Name}}", new Dictionary<string, object> { ["Name"] = "Ann" }));
+            // A model with an indexer (here a typed list) still gives its plain properties.
+            Assert.Equal("2", await Render("{{Count}}", new List<string> { "a", "b" }));
 
             dynamic expando = new ExpandoObject();
             expando.Name = "Eve";

@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Globalization;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace Talrenia.EmailNote.Handlebars
@@ -140,9 +141,11 @@ namespace Talrenia.EmailNote.Handlebars
                     if (decimal.TryParse(parameters[0]?.ToString(), out decimal amount))
                     {
                         var currency = parameters.Length > 1 ? parameters[1]?.ToString() ?? "USD" : "USD";
-                        // Both branches give en-US, so the currency argument never changes the
-                        // output.
-                        var culture = currency == "USD" ? "en-US" : "en-US";
+                        // USD is written the en-US way; another ISO code takes a culture whose region
+                        // uses that currency, the current culture first, and an unknown code en-US.
+                        var culture = currency == "USD" ? "en-US" : CultureInfo.GetCultures(CultureTypes.SpecificCultures)
+                            .OrderBy(c => c.Name != CultureInfo.CurrentCulture.Name)
+                            .FirstOrDefault(c => new RegionInfo(c.Name).ISOCurrencySymbol == currency)?.Name ?? "en-US";
                         var formatted = amount.ToString("C", new CultureInfo(culture));
                         writer.WriteSafeString(formatted);
                     }

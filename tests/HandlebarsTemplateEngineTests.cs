@@ -61,6 +61,7 @@ namespace Talrenia.EmailNote.Handlebars.Tests
         public async Task FormatsCurrency()
         {
             Assert.Equal("$1,234.50", await Render("{{formatCurrency 1234.5}}"));
+            Assert.Equal("£1,234.50", await Render("{{formatCurrency 1234.5 \"GBP\"}}"));
             Assert.Equal("", await Render("{{formatCurrency \"abc\"}}"));
         }
 

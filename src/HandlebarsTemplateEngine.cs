@@ -36,8 +36,7 @@ namespace Talrenia.EmailNote.Handlebars
             // Values from data are merged after the model, so a data key replaces a model property
             // of the same name.
             var context = MergeContext(model, data);
-            string result = templateFunc.Invoke(context);
-            return await Task.FromResult(result);
+            return await Task.FromResult(templateFunc.Invoke(context));
         }
 
         /// <summary>

@@ -45,7 +45,7 @@ namespace Talrenia.EmailNote.Handlebars
         /// </summary>
         private object MergeContext(object? model, IDictionary<string, object> data)
         {
-            var context = new ExpandoObject() as IDictionary<string, object>;
+            IDictionary<string, object> context = new ExpandoObject();
 
             // Add model properties
             if (model != null)
@@ -85,9 +85,7 @@ namespace Talrenia.EmailNote.Handlebars
                     context[kvp.Key] = kvp.Value;
             }
 
-            // Handlebars resolves member names on the ExpandoObject, so the dictionary view is
-            // cast back before it is returned.
-            return (ExpandoObject)context;
+            return context;
         }
 
         #region RegisterHelpers
